@@ -87,7 +87,7 @@ namespace MuLauncher.App.Views
         {
             double w = Bounds.Width, h = Bounds.Height;
             Rect all = new Rect(0, 0, w, h);
-            if (_min.Width <= 0) Layout();
+            Layout();
 
             if (_bg != null) Skin.Cover(ctx, _bg, all);
             else Skin.Gradient(ctx, all, Skin.C(255, 44, 48, 74), Skin.C(255, 22, 24, 34), true);

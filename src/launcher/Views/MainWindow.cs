@@ -562,7 +562,7 @@ namespace MuLauncher.App.Views
 
                 if (p != null)
                 {
-                    _session.Add(p, _cfg.CurrentServer.Name, 0);
+                    _session.Add(p, _cfg.CurrentServer.Name, number);
                     LauncherAlive.Beat(_cfg, _session.AliveCount);
                     p.EnableRaisingEvents = true;
                     p.Exited += (s, e) =>
@@ -759,6 +759,7 @@ namespace MuLauncher.App.Views
             {
                 case LauncherState.Ready: return Lang.T("ready");
                 case LauncherState.Playing: return Lang.T("playing");
+                case LauncherState.NeedUpdate: return Lang.T("need_update", _plan.Download.Count, Fmt.Size(_plan.TotalBytes));
                 case LauncherState.NotInstalled: return Lang.T("not_installed", "");
                 default: return "";
             }
