@@ -1,5 +1,6 @@
 using System.Diagnostics;
-using System.Net.Http.Json;
+using System.Text;
+using System.Text.Json;
 
 namespace MuLauncher.Core
 {
@@ -134,7 +135,7 @@ namespace MuLauncher.Core
             if (string.IsNullOrEmpty(url)) return Task.CompletedTask;
             return Task.Run(async () =>
             {
-                try { (await Services.Http.PostAsJsonAsync(url, body)).EnsureSuccessStatusCode(); }
+                try { (await Services.Http.PostAsync(url, new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode(); }
                 catch (Exception e) { Log.Warn("posting to " + url + ": " + e.Message); }
             });
         }

@@ -142,6 +142,11 @@ namespace MuLauncher.Tests
             return Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(w).OfType<T>().First();
         }
 
+        public static void Start(this Window w)
+        {
+            w.Find<BottomView>().BtnStart.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        }
+
         public static string StartText(this Window w)
         {
             return ((TextBlock)((Avalonia.Controls.StackPanel)w.Find<BottomView>().BtnStart.Content).Children[0]).Text;
