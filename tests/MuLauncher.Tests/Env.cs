@@ -59,6 +59,7 @@ namespace MuLauncher.Tests
             }
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(dir, "data"));
             Config cfg = Config.Load(dir);
+            Log.Init(cfg.DataDir);
             Lang.Use(Lang.CodeOf(cfg.UserLang), cfg.ResourceDir);
             return cfg;
         }
@@ -115,17 +116,19 @@ namespace MuLauncher.Tests
             return output;
         }
 
-        /// <summary>Runs the UI's jobs until the condition holds (15 s at most).</summary>
+        /// <summary>Runs the UI's loop, timers included, until the condition holds (15 s at most).</summary>
         public static bool Until(Func<bool> done)
         {
+            DispatcherFrame frame = new DispatcherFrame();
+            bool ok = false;
             Stopwatch clock = Stopwatch.StartNew();
-            while (clock.ElapsedMilliseconds < 15000)
+            using (new Timer(_ => Dispatcher.UIThread.Post(() =>
             {
-                Dispatcher.UIThread.RunJobs();
-                if (done()) return true;
-                Thread.Sleep(20);
-            }
-            return false;
+                ok = ok || done();
+                if (ok || clock.ElapsedMilliseconds > 15000) frame.Continue = false;
+            }), null, 0, 20))
+                Dispatcher.UIThread.PushFrame(frame);
+            return ok;
         }
 
         public static MainWindow Window(Config cfg, params string[] args)
