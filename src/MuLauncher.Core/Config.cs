@@ -26,7 +26,7 @@ namespace MuLauncher.Core
     {
         public static string Version
         {
-            get { return (Assembly.GetEntryAssembly() ?? typeof(Config).Assembly).GetName().Version.ToString(3); }
+            get { return typeof(Config).Assembly.GetName().Version.ToString(3); }
         }
 
         private Dictionary<string, List<string>> _ini;

@@ -47,7 +47,7 @@ namespace MuLauncher.Tests
             {
                 Config cfg = Guarded(new string[0], "--block", "cheatengine", "--report", "cheatlite");
                 MainWindow w = Env.Window(cfg);
-                Assert.True(Env.Until(() => w.StartText() == "START" && w.Find<BottomView>().BtnStart.IsEnabled));
+                Assert.True(Env.Until(() => w.Ready()));
                 Process lite = Run("cheatlite"), engine = Run("cheatengine");
                 w.Start();
                 Answer(w);
@@ -69,12 +69,12 @@ namespace MuLauncher.Tests
                 Config cfg = Guarded(new string[0], "--protect", "Data/Item.bmd");
                 File.WriteAllBytes(Updater.LocalPath(cfg, "Data/Item.bmd"), new byte[1000]);
                 MainWindow w = Env.Window(cfg);
-                Assert.True(Env.Until(() => w.StartText() == "START" && w.Find<BottomView>().BtnStart.IsEnabled));
+                Assert.True(Env.Until(() => w.Ready()));
                 w.Start();
                 Answer(w);
                 Assert.True(Env.Until(() => w.StartText() == "UPDATE"));
                 w.Start();
-                Assert.True(Env.Until(() => w.StartText() == "START" && w.Find<BottomView>().BtnStart.IsEnabled));
+                Assert.True(Env.Until(() => w.Ready()));
                 w.Start();
                 Assert.True(Env.Until(() => GameTests.ClientLog(cfg).Contains("connect")));
                 w.Close();
@@ -88,7 +88,7 @@ namespace MuLauncher.Tests
             {
                 Config cfg = Guarded(new[] { "StrikesToBan=2" });
                 MainWindow w = Env.Window(cfg);
-                Assert.True(Env.Until(() => w.StartText() == "START" && w.Find<BottomView>().BtnStart.IsEnabled));
+                Assert.True(Env.Until(() => w.Ready()));
                 w.Start();
                 Assert.True(Env.Until(() => GameTests.ClientLog(cfg).Contains("connect")));
                 File.WriteAllText(Path.Combine(cfg.ClientDir, "exit-code"), "202");
@@ -110,7 +110,7 @@ namespace MuLauncher.Tests
             {
                 Config cfg = Guarded(new[] { "WatchIntervalSec=3", "WatchAction=kill" }, "--block", "cheatengine");
                 MainWindow w = Env.Window(cfg);
-                Assert.True(Env.Until(() => w.StartText() == "START" && w.Find<BottomView>().BtnStart.IsEnabled));
+                Assert.True(Env.Until(() => w.Ready()));
                 w.Start();
                 Assert.True(Env.Until(() => GameTests.ClientLog(cfg).Contains("connect")));
                 Process engine = Run("cheatengine");

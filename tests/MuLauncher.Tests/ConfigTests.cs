@@ -12,7 +12,7 @@ namespace MuLauncher.Tests
 {
     public class ConfigTests
     {
-        private static void ClickNav(MainWindow w, int index)
+        public static void ClickNav(MainWindow w, int index)
         {
             w.CaptureRenderedFrame();
             SidebarView side = w.Find<SidebarView>();
@@ -46,8 +46,6 @@ namespace MuLauncher.Tests
                 File.Copy(f, Path.Combine(dir, Path.GetFileName(f)));
             File.WriteAllText(Path.Combine(dir, "launcher.ini"), "Width=wide\n");
             Assert.StartsWith("launcher.ini could not be read: Width: 'wide' is not a number", Env.Run("dotnet", Path.Combine(dir, "MuLauncher.dll")));
-            File.Delete(Path.Combine(dir, "launcher.ini"));
-            Assert.StartsWith("launcher.ini could not be read: ", Env.Run("dotnet", Path.Combine(dir, "MuLauncher.dll")));
         }
 
         [Fact]

@@ -20,7 +20,13 @@ namespace MuLauncher.Tests
     {
         private static HeadlessUnitTestSession _session;
         private static readonly List<Process> _servers = new List<Process>();
-        public static readonly string Stubs = FindStubs(AppContext.BaseDirectory);
+        public static readonly string Stubs = FindStubs(AppContext.BaseDirectory), Opened = Path.Combine(Temp(), "opened");
+
+        static Env()
+        {
+            Environment.SetEnvironmentVariable("XDG_OPEN_LOG", Opened);
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(Stubs, "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
+        }
 
         public static AppBuilder BuildAvaloniaApp()
         {
@@ -90,8 +96,8 @@ namespace MuLauncher.Tests
             dir = Temp();
             Directory.CreateDirectory(Path.Combine(dir, "Data"));
             File.Copy(Path.Combine(Stubs, "mu_client.sh"), Path.Combine(dir, "main.exe"));
-            File.WriteAllBytes(Path.Combine(dir, "Data", "Terrain.bmd"), Bytes(400000));
-            File.WriteAllBytes(Path.Combine(dir, "Data", "Item.bmd"), Bytes(1000));
+            File.WriteAllBytes(Path.Combine(dir, "Data", "Terrain.bmd"), System.Security.Cryptography.RandomNumberGenerator.GetBytes(400000));
+            File.WriteAllBytes(Path.Combine(dir, "Data", "Item.bmd"), System.Security.Cryptography.RandomNumberGenerator.GetBytes(1000));
             Sign(dir, makeArgs);
             return "PatchUrl=http://127.0.0.1:" + Stub("serve.py", dir) + "/manifest.json";
         }
@@ -99,13 +105,6 @@ namespace MuLauncher.Tests
         public static void Sign(string dir, params string[] makeArgs)
         {
             Run("python3", new[] { Path.Combine(Stubs, "make_patch.py"), dir }.Concat(makeArgs).ToArray());
-        }
-
-        public static byte[] Bytes(int n)
-        {
-            byte[] b = new byte[n];
-            Random.Shared.NextBytes(b);
-            return b;
         }
 
         public static string Run(string file, params string[] args)
@@ -148,6 +147,11 @@ namespace MuLauncher.Tests
         public static void Start(this Window w)
         {
             w.Find<BottomView>().BtnStart.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        }
+
+        public static bool Ready(this Window w)
+        {
+            return w.StartText() == "START" && w.Find<BottomView>().BtnStart.IsEnabled;
         }
 
         public static string StartText(this Window w)

@@ -32,7 +32,7 @@ namespace MuLauncher.Tests
             {
                 Config cfg = Installed(new string[0]);
                 MainWindow w = Env.Window(cfg);
-                Assert.True(Env.Until(() => w.StartText() == "START" && w.Find<BottomView>().BtnStart.IsEnabled));
+                Assert.True(Env.Until(() => w.Ready()));
                 w.Start();
                 Assert.True(Env.Until(() => ClientLog(cfg).Contains("connect /u127.0.0.1 /p55901 /n1")));
                 Assert.False(w.Find<BottomView>().BtnStart.IsEnabled);

@@ -6,11 +6,6 @@ namespace MuLauncher.Tests
 {
     public class UpdateTests
     {
-        private static string Local(Config cfg, string path)
-        {
-            return Updater.LocalPath(cfg, path);
-        }
-
         [Fact]
         public void UpdateDownloadsMissingFilesWithTheManifestsHashes()
         {
@@ -21,7 +16,7 @@ namespace MuLauncher.Tests
                 Assert.True(Env.Until(() => w.StartText() == "UPDATE"));
                 w.Start();
                 Assert.True(Env.Until(() => w.StartText() == "START"));
-                Assert.Equal(Updater.Sha256Of(Path.Combine(patch, "Data", "Terrain.bmd")), Updater.Sha256Of(Local(cfg, "Data/Terrain.bmd")));
+                Assert.Equal(Updater.Sha256Of(Path.Combine(patch, "Data", "Terrain.bmd")), Updater.Sha256Of(Updater.LocalPath(cfg, "Data/Terrain.bmd")));
                 Assert.True(GameStarter.IsGameInstalled(cfg));
                 w.Close();
             });
@@ -44,13 +39,10 @@ namespace MuLauncher.Tests
         {
             Env.Ui(() =>
             {
-                string log = Path.Combine(Env.Temp(), "opened");
-                Environment.SetEnvironmentVariable("XDG_OPEN_LOG", log);
-                Environment.SetEnvironmentVariable("PATH", Path.Combine(Env.Stubs, "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
                 MainWindow w = Env.Window(Env.Cfg(Env.Patch(out _), "FullFromPatch=0", "FullClientUrl=http://127.0.0.1/full.zip"));
                 Assert.True(Env.Until(() => w.StartText() == "DOWNLOAD CLIENT"));
                 w.Start();
-                Assert.True(Env.Until(() => File.Exists(log) && File.ReadAllText(log) == "http://127.0.0.1/full.zip\n"));
+                Assert.True(Env.Until(() => File.Exists(Env.Opened) && File.ReadAllLines(Env.Opened).Last() == "http://127.0.0.1/full.zip"));
                 w.Close();
             });
         }
@@ -62,9 +54,9 @@ namespace MuLauncher.Tests
             {
                 Config cfg = Env.Cfg("PatchUrl=http://127.0.0.1:" + Env.FreePort() + "/manifest.json");
                 Directory.CreateDirectory(cfg.ClientDir);
-                File.WriteAllText(Local(cfg, cfg.ClientExe), "");
+                File.WriteAllText(Updater.LocalPath(cfg, cfg.ClientExe), "");
                 MainWindow w = Env.Window(cfg);
-                Assert.True(Env.Until(() => w.StartText() == "START" && w.Find<BottomView>().BtnStart.IsEnabled));
+                Assert.True(Env.Until(() => w.Ready()));
                 w.Close();
             });
         }
@@ -95,12 +87,12 @@ namespace MuLauncher.Tests
             u.Apply(u.Check(m, false, CancellationToken.None), CancellationToken.None);
             Assert.False(u.Check(m, true, CancellationToken.None).NeedsUpdate);
 
-            File.WriteAllBytes(Local(cfg, "Data/Item.bmd"), new byte[1000]);
+            File.WriteAllBytes(Updater.LocalPath(cfg, "Data/Item.bmd"), new byte[1000]);
             Assert.False(u.Check(m, false, CancellationToken.None).NeedsUpdate);
             UpdatePlan repair = u.Check(m, true, CancellationToken.None);
             Assert.Equal("Data/Item.bmd", Assert.Single(repair.Download).Path);
             Assert.Equal("Data/Item.bmd", Assert.Single(AntiCheat.VerifyAgainstMaster(cfg, m, CancellationToken.None)).What);
-            File.WriteAllBytes(Local(cfg, "Data/Item.bmd"), new byte[5]);
+            File.WriteAllBytes(Updater.LocalPath(cfg, "Data/Item.bmd"), new byte[5]);
             Assert.Equal(1000, u.Check(m, false, CancellationToken.None).TotalBytes);
             u.Apply(repair, CancellationToken.None);
             Assert.Empty(AntiCheat.VerifyAgainstMaster(cfg, m, CancellationToken.None));
@@ -113,14 +105,14 @@ namespace MuLauncher.Tests
             Updater u = new Updater(cfg);
             Manifest m = u.FetchManifest(CancellationToken.None);
             Directory.CreateDirectory(Path.Combine(cfg.ClientDir, "Data"));
-            File.WriteAllText(Local(cfg, "Data/Item.bmd"), "old");
+            File.WriteAllText(Updater.LocalPath(cfg, "Data/Item.bmd"), "old");
             File.WriteAllBytes(Path.Combine(patch, "Data", "Item.bmd"), new byte[1000]);
             UpdatePlan plan = u.Check(m, false, CancellationToken.None);
             Assert.Throws<IOException>(() => u.Apply(plan, CancellationToken.None));
-            Assert.Equal("old", File.ReadAllText(Local(cfg, "Data/Item.bmd")));
+            Assert.Equal("old", File.ReadAllText(Updater.LocalPath(cfg, "Data/Item.bmd")));
 
             Assert.ThrowsAny<OperationCanceledException>(() => u.Apply(plan, new CancellationToken(true)));
-            Assert.Equal("old", File.ReadAllText(Local(cfg, "Data/Item.bmd")));
+            Assert.Equal("old", File.ReadAllText(Updater.LocalPath(cfg, "Data/Item.bmd")));
             Assert.Empty(Directory.GetFiles(cfg.ClientDir, "*.part", SearchOption.AllDirectories));
         }
 
@@ -133,10 +125,7 @@ namespace MuLauncher.Tests
             u.Report += seen.Add;
             UpdatePlan plan = u.Check(u.FetchManifest(CancellationToken.None), false, CancellationToken.None);
             u.Apply(plan, CancellationToken.None);
-            ProgressInfo last = seen[seen.Count - 1];
-            Assert.Equal(1, last.Total);
-            Assert.Equal(plan.TotalBytes, last.DoneBytes);
-            Assert.True(last.SpeedBps > 0);
+            Assert.True(seen.Last().Total == 1 && seen.Last().DoneBytes == plan.TotalBytes && seen.Last().SpeedBps > 0);
         }
     }
 }
