@@ -138,7 +138,7 @@ namespace MuLauncher.Core
                     throw;
                 }
             }
-            p.Status = Lang.T("done");
+            p.Status = "";
             Progress(p, 1, 1, clock);
         }
 

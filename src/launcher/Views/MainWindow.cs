@@ -36,6 +36,7 @@ namespace MuLauncher.App.Views
         private DateTime _lastFileWatch = DateTime.MinValue;
         private bool _serverOnline;
         private bool _filling;
+        private string _failure;
 
         public MainWindow(Config cfg)
         {
@@ -282,6 +283,7 @@ namespace MuLauncher.App.Views
         {
             if (_state == LauncherState.Updating) return;
             SetState(LauncherState.Checking);
+            _failure = null;
 
             _cts = new CancellationTokenSource();
             CancellationToken ct = _cts.Token;
@@ -372,6 +374,7 @@ namespace MuLauncher.App.Views
                     Log.Error("checking for updates", ex);
                     var why = ex as ManifestException;
                     bool noGame = !GameStarter.IsGameInstalled(_cfg);
+                    _failure = StatusFor(why);
                     Dispatcher.UIThread.Post(() =>
                     {
                         SetState(noGame ? LauncherState.NotInstalled : LauncherState.Ready);
@@ -757,7 +760,7 @@ namespace MuLauncher.App.Views
         {
             switch (_state)
             {
-                case LauncherState.Ready: return Lang.T("ready");
+                case LauncherState.Ready: return Lang.T(_failure ?? "ready");
                 case LauncherState.Playing: return Lang.T("playing");
                 case LauncherState.NeedUpdate: return Lang.T("need_update", _plan.Download.Count, Fmt.Size(_plan.TotalBytes));
                 case LauncherState.NotInstalled: return Lang.T("not_installed", "");
