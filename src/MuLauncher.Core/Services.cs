@@ -51,7 +51,6 @@ namespace MuLauncher.Core
             {
                 string body = Http.GetStringAsync(url).GetAwaiter().GetResult();
                 List<NewsItem> items = JsonSerializer.Deserialize<List<NewsItem>>(body, Manifest.Json) ?? new List<NewsItem>();
-                items.RemoveAll(i => i == null);
                 hash = body.GetHashCode();
                 return items.OrderByDescending(i => i.Date, StringComparer.Ordinal).ToList();
             }
