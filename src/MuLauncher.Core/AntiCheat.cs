@@ -80,7 +80,7 @@ namespace MuLauncher.Core
             {
                 ct.ThrowIfCancellationRequested();
                 string path = Updater.LocalPath(cfg, f.Path);
-                if (!File.Exists(path) || Updater.Sha256Of(path) != f.Sha256.ToLowerInvariant())
+                if (!File.Exists(path) || !Updater.HashIs(path, f.Sha256))
                     found.Add(new CheatProblem { Type = kind, What = f.Path, Block = kind == CheatProblem.Kind.ProtectedFile });
             }
             return found;

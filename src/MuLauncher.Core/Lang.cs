@@ -10,7 +10,7 @@ namespace MuLauncher.Core
         public static void Use(string code, string resourceDir)
         {
             var texts = new Dictionary<string, string>();
-            foreach (string c in new[] { "en", code })
+            foreach (string c in new[] { "en", code }.Distinct())
             {
                 string path = Path.Combine(resourceDir, "lang", c + ".txt");
                 if (!File.Exists(path)) { Log.Warn("no language file " + path); continue; }

@@ -111,8 +111,8 @@ namespace MuLauncher.Core
 
         public static void Report(Config cfg, GameSession session)
         {
-            string want = !cfg.UserDiscordPresence || string.IsNullOrEmpty(cfg.DiscordAppId) ? "" :
-                cfg.CurrentServer.Name + "\n" + Lang.T(session.AliveCount > 0 ? "presence_playing" : "presence_launcher");
+            string server = cfg.CurrentServer.Name, state = Lang.T(session.AliveCount > 0 ? "presence_playing" : "presence_launcher");
+            string want = !cfg.UserDiscordPresence || string.IsNullOrEmpty(cfg.DiscordAppId) ? "" : server + "\n" + state;
             if (want == _shown) return;
             _shown = want;
             try
@@ -127,9 +127,8 @@ namespace MuLauncher.Core
                     _client = new DiscordRpcClient(cfg.DiscordAppId);
                     _client.Initialize();
                 }
-                string[] lines = want.Split('\n');
-                _client.SetPresence(new RichPresence { Details = lines[0], State = lines[1] });
-                Log.Info("discord presence: " + lines[0] + ", " + lines[1]);
+                _client.SetPresence(new RichPresence { Details = server, State = state });
+                Log.Info("discord presence: " + server + ", " + state);
             }
             catch (Exception e) { Log.Warn("discord presence: " + e.Message); }
         }

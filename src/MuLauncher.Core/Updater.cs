@@ -84,7 +84,7 @@ namespace MuLauncher.Core
                 ct.ThrowIfCancellationRequested();
                 string path = LocalPath(_cfg, f.Path);
                 FileInfo fi = new FileInfo(path);
-                if (fi.Exists && fi.Length == f.Size && (!fullHash || Sha256Of(path) == f.Sha256.ToLowerInvariant())) continue;
+                if (fi.Exists && fi.Length == f.Size && (!fullHash || HashIs(path, f.Sha256))) continue;
                 plan.Download.Add(f);
                 plan.TotalBytes += f.Size;
             }
@@ -127,7 +127,7 @@ namespace MuLauncher.Core
                             }
                         }
                     }
-                    if (got != f.Size || Sha256Of(part) != f.Sha256.ToLowerInvariant())
+                    if (got != f.Size || !HashIs(part, f.Sha256))
                         throw new IOException(Lang.T("bad_hash", f.Path));
                     File.Move(part, dest, true);
                     Log.Info("updated " + f.Path);
@@ -172,6 +172,12 @@ namespace MuLauncher.Core
         public static string LocalPath(Config cfg, string path)
         {
             return Path.Combine(cfg.ClientDir, path.Replace('/', Path.DirectorySeparatorChar));
+        }
+
+        /// <summary>The file's SHA-256 is the manifest's (hex, either case).</summary>
+        public static bool HashIs(string path, string sha256)
+        {
+            return Sha256Of(path) == sha256.ToLowerInvariant();
         }
 
         public static string Sha256Of(string path)
