@@ -263,7 +263,7 @@ namespace MuLauncher.Core
             return n;
         }
 
-        private static string Bit(bool b)
+        internal static string Bit(bool b)
         {
             return b ? "1" : "0";
         }

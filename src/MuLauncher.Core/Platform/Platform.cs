@@ -65,9 +65,9 @@ namespace MuLauncher.Core.Platform
         public void ApplySettings(Config cfg)
         {
             ClientLanguage lang = cfg.CurrentClientLang;
-            Write(cfg, "Resolution", cfg.UserResolution, "Windowed", cfg.UserWindowed ? "1" : "0",
-                "ColorDepth", cfg.UserColorDepth.ToString(), "Sound", cfg.UserSound ? "1" : "0",
-                "Music", cfg.UserMusic ? "1" : "0", "Language", lang != null ? lang.Name : "");
+            Write(cfg, "Resolution", cfg.UserResolution, "Windowed", Config.Bit(cfg.UserWindowed),
+                "ColorDepth", cfg.UserColorDepth.ToString(), "Sound", Config.Bit(cfg.UserSound),
+                "Music", Config.Bit(cfg.UserMusic), "Language", lang != null ? lang.Name : "");
         }
 
         public void ApplyGraphics(Config cfg)
