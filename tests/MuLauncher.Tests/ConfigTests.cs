@@ -117,6 +117,19 @@ namespace MuLauncher.Tests
         }
 
         [Fact]
+        public void TranslocatedStartKeepsItsWarningOnTheStatusLine()
+        {
+            Env.Ui(() =>
+            {
+                MainWindow w = Env.Window(Env.Load(Directory.CreateDirectory(Env.Temp() + "/AppTranslocation/x").FullName));
+                Func<string, object> field = n => typeof(BottomView).GetField(n, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(w.Find<BottomView>());
+                Assert.True(Env.Until(() => !field("_online").Equals(0)));
+                Assert.Equal("Move the launcher to another folder and start it again", field("_status"));
+                w.Close();
+            });
+        }
+
+        [Fact]
         public void ArtPanelButtonsMinimizeAndClose()
         {
             Env.Ui(() =>

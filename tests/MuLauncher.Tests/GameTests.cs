@@ -33,8 +33,10 @@ namespace MuLauncher.Tests
                 Config cfg = Installed(new string[0]);
                 MainWindow w = Env.Window(cfg);
                 Assert.True(Env.Until(() => w.Ready()));
+                w.Find<BottomView>().CmbLang.SelectedItem = "Português";
                 w.Start();
-                Assert.True(Env.Until(() => ClientLog(cfg).Contains("connect /u127.0.0.1 /p55901 /n1")));
+                Assert.True(Env.Until(() => ClientLog(cfg).Contains("Language=Português")));
+                Assert.Contains("connect /u127.0.0.1 /p55901 /n1", ClientLog(cfg));
                 Assert.False(w.Find<BottomView>().BtnStart.IsEnabled);
                 Assert.Equal(WindowState.Minimized, w.WindowState);
                 File.WriteAllText(Path.Combine(cfg.ClientDir, "exit-code"), "0");

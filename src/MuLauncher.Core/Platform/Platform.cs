@@ -55,6 +55,7 @@ namespace MuLauncher.Core.Platform
             string exe = Path.Combine(cfg.ClientDir, cfg.ClientExe);
             if (!OperatingSystem.IsWindows())
                 File.SetUnixFileMode(exe, File.GetUnixFileMode(exe) | UnixFileMode.UserExecute | UnixFileMode.GroupExecute);
+            ApplySettings(cfg);
             ServerInfo srv = cfg.CurrentServer;
             ProcessStartInfo psi = new ProcessStartInfo(exe) { WorkingDirectory = cfg.ClientDir, UseShellExecute = false };
             foreach (string a in new[] { "connect", "/u" + srv.Host, "/p" + srv.Port, "/n" + number }) psi.ArgumentList.Add(a);

@@ -207,6 +207,7 @@ namespace MuLauncher.App.Views
             if (_cfg.Translocated)
             {
                 Log.Error("macOS is running the launcher from a translocated copy: " + _cfg.ExeDir);
+                _failure = "translocated";
                 _bottom.SetStatus(Lang.T("translocated"), "");
                 Notify.Warn(_cfg.Title, "macOS is running this launcher from a temporary copy, so " +
                     "the game cannot be installed next to it.\n\n" +
@@ -764,7 +765,7 @@ namespace MuLauncher.App.Views
                 case LauncherState.Playing: return Lang.T("playing");
                 case LauncherState.NeedUpdate: return Lang.T("need_update", _plan.Download.Count, Fmt.Size(_plan.TotalBytes));
                 case LauncherState.NotInstalled: return Lang.T("not_installed", "");
-                default: return "";
+                default: return _failure != null ? Lang.T(_failure) : "";
             }
         }
     }
