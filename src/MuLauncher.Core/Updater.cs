@@ -115,7 +115,7 @@ namespace MuLauncher.Core
                         using (FileStream dst = File.Create(part))
                         {
                             int n;
-                            while ((n = src.Read(buf, 0, buf.Length)) > 0)
+                            while ((n = src.ReadAsync(buf, 0, buf.Length, ct).GetAwaiter().GetResult()) > 0)
                             {
                                 ct.ThrowIfCancellationRequested();
                                 dst.Write(buf, 0, n);

@@ -108,7 +108,7 @@ namespace MuLauncher.Tests
         {
             Env.Ui(() =>
             {
-                Config cfg = Guarded(new[] { "WatchIntervalSec=3", "WatchAction=kill" }, "--block", "cheatengine");
+                Config cfg = Guarded(new[] { "WatchIntervalSec=60", "WatchAction=kill" }, "--block", "cheatengine", "--set", "forceWatchInterval=3");
                 MainWindow w = Env.Window(cfg);
                 Assert.True(Env.Until(() => w.Ready()));
                 w.Start();

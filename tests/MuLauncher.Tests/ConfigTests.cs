@@ -34,6 +34,7 @@ namespace MuLauncher.Tests
                 Assert.Equal("Season 6 Episode 3", w.Find<ArtView>().ArtTitle);
                 Assert.True(w.Find<SidebarView>().Bounds.Width >= 170);
                 Assert.Equal("START", w.StartText());
+                Assert.True(Env.Until(() => typeof(MainWindow).GetMethod("StateText", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(w, null).ToString().EndsWith("reached.")));
                 w.Close();
             });
         }

@@ -623,6 +623,7 @@ namespace MuLauncher.App.Views
         {
             if (!_cfg.Watch || _watchTimer == null) return;
             _lastFileWatch = DateTime.UtcNow;
+            _watchTimer.Interval = TimeSpan.FromSeconds(Math.Max(3, _cfg.WatchIntervalSec));
             _watchTimer.Start();
         }
 
@@ -728,8 +729,7 @@ namespace MuLauncher.App.Views
                 _bottom.SetStatus(Lang.T("no_client"), "");
                 return;
             }
-            _bottom.Total = p.Total;
-            _bottom.File = p.Files;
+            if (_state == LauncherState.Updating) { _bottom.Total = p.Total; _bottom.File = p.Files; }
 
             string speed = "";
             _bottom.OnlineState = 0;
@@ -750,7 +750,7 @@ namespace MuLauncher.App.Views
                 _bottom.OnlineState = 2;
             }
 
-            string status = p.Status;
+            string status = _state == LauncherState.Updating ? p.Status : "";
             if (!string.IsNullOrEmpty(p.File) && _state == LauncherState.Updating)
                 status = p.Status + "  " + System.IO.Path.GetFileName(p.File);
 
@@ -764,7 +764,7 @@ namespace MuLauncher.App.Views
                 case LauncherState.Ready: return Lang.T(_failure ?? "ready");
                 case LauncherState.Playing: return Lang.T("playing");
                 case LauncherState.NeedUpdate: return Lang.T("need_update", _plan.Download.Count, Fmt.Size(_plan.TotalBytes));
-                case LauncherState.NotInstalled: return Lang.T("not_installed", "");
+                case LauncherState.NotInstalled: return Lang.T("not_installed", Lang.T(_failure));
                 default: return _failure != null ? Lang.T(_failure) : "";
             }
         }
