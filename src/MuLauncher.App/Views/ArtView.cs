@@ -51,7 +51,7 @@ namespace MuLauncher.App.Views
             _min = new Rect(w - 72, 12, 26, 26);
             _close = new Rect(w - 40, 12, 26, 26);
         }
-        protected override Avalonia.Size ArrangeOverride(Avalonia.Size size)
+        protected override Size ArrangeOverride(Size size)
         {
             var r = base.ArrangeOverride(size);
             Layout();
@@ -100,8 +100,8 @@ namespace MuLauncher.App.Views
             Skin.Draw(ctx, ArtTitle, Skin.Light, 19, shade, new Rect(x + 1, bottom + 1, w - x - 60, 34), Skin.Align.Left);
             Skin.Draw(ctx, ArtTitle, Skin.Light, 19, Skin.C(255, 236, 240, 250), new Rect(x, bottom, w - x - 60, 34), Skin.Align.Left);
             Skin.Draw(ctx, ArtSubtitle, Skin.Semi, 17, shade, new Rect(x + 1, bottom + 33, w - x - 60, 34), Skin.Align.Left);
-            Skin.Draw(ctx, ArtSubtitle, Skin.Semi, 17, Avalonia.Media.Colors.White, new Rect(x, bottom + 32, w - x - 60, 34), Skin.Align.Left);
-            ctx.DrawLine(new Avalonia.Media.Pen(Skin.B(70, 255, 255, 255)), new Point(x, bottom + 74), new Point(x + 150, bottom + 74));
+            Skin.Draw(ctx, ArtSubtitle, Skin.Semi, 17, Colors.White, new Rect(x, bottom + 32, w - x - 60, 34), Skin.Align.Left);
+            ctx.DrawLine(new Pen(Skin.B(70, 255, 255, 255)), new Point(x, bottom + 74), new Point(x + 150, bottom + 74));
             if (!string.IsNullOrEmpty(ArtText))
                 Skin.Draw(ctx, ArtText, Skin.Normal, 10.5, Skin.C(255, 205, 212, 228),
                     new Rect(x, bottom + 86, Math.Min(300, w - x - 60), Math.Max(0, h - bottom - 100)), Skin.Align.Left, false, true);
@@ -113,7 +113,7 @@ namespace MuLauncher.App.Views
         void Button(DrawingContext ctx, Rect r, string icon, bool hover)
         {
             if (hover) Skin.Round(ctx, r, 4, Skin.C(60, 255, 255, 255));
-            Icons.Draw(ctx, icon, r, hover ? Avalonia.Media.Colors.White : Skin.C(255, 225, 230, 240), 1.7);
+            Icons.Draw(ctx, icon, r, hover ? Colors.White : Skin.C(255, 225, 230, 240), 1.7);
         }
     }
 }

@@ -37,7 +37,7 @@ public static class Dialog
         {
             Text = title,
             FontSize = 12.5,
-            FontWeight = Avalonia.Media.FontWeight.SemiBold,
+            FontWeight = FontWeight.SemiBold,
             Foreground = Skin.B(255, 232, 236, 246),
             Margin = new Thickness(0, 0, 0, 12),
         };

@@ -248,8 +248,7 @@ namespace MuLauncher.App.Views
             Task.Run(() =>
             {
                 int online = Services.FetchDiscordOnline(_cfg.DiscordWidget);
-                int hash;
-                var news = Services.FetchNews(_cfg.NewsUrlLocalized, out hash);
+                var news = Services.FetchNews(_cfg.NewsUrlLocalized, out _);
 
                 Dispatcher.UIThread.Post(() =>
                 {
@@ -752,7 +751,7 @@ namespace MuLauncher.App.Views
 
             string status = _state == LauncherState.Updating ? p.Status : "";
             if (!string.IsNullOrEmpty(p.File) && _state == LauncherState.Updating)
-                status = p.Status + "  " + System.IO.Path.GetFileName(p.File);
+                status = p.Status + "  " + Path.GetFileName(p.File);
 
             _bottom.SetStatus(!string.IsNullOrEmpty(status) ? status : StateText(), speed);
         }

@@ -109,7 +109,7 @@ namespace MuLauncher.App.Views
             btns.Children.Add(_ok);
             body.Children.Add(btns);
 
-            Border card = new Border
+            return new Border
             {
                 Background = new SolidColorBrush(CardBg),
                 BorderBrush = new SolidColorBrush(CardBorder),
@@ -121,7 +121,6 @@ namespace MuLauncher.App.Views
                 VerticalAlignment = VerticalAlignment.Center,
                 Child = body
             };
-            return card;
         }
 
         private Control Sep()
